@@ -412,4 +412,63 @@ namespace PrefabHammer
             return true;
         }
     }
+
+    [HarmonyPatch(typeof(Chat), "SendInput")]
+    public static class Chat_SendInput_Patch
+    {
+        /// <summary>
+        /// The /prefabsave command named in the SaveHotkey setting does what the save hotkey does. Its
+        /// line is cleared and kept out of the chat; other lines are sent as before.
+        /// </summary>
+        public static bool Prefix(Chat __instance)
+        {
+            if (!PrefabHammerPlugin.configEnabled.Value || Player.m_localPlayer == null) return true;
+            string text = PrefabHammerPlugin.GetChatText(__instance);
+            if (text == null || text.Trim() != "/prefabsave") return true;
+
+            PrefabHammerPlugin.SetChatText(__instance, "");
+            PrefabHammerPlugin.OpenSaveTab();
+            return false;
+        }
+    }
+
+    [HarmonyPatch(typeof(Hud), "UpdateCrosshair")]
+    public static class Hud_UpdateCrosshair_Patch
+    {
+        /// <summary>
+        /// Ends the hovered piece's crosshair text with [FreeBuild], [Cheated] or [Clean], read from
+        /// the values the spawner writes into the piece's ZDO.
+        /// </summary>
+        public static void Postfix(Hud __instance, Player player)
+        {
+            if (!PrefabHammerPlugin.configEnabled.Value || !PrefabHammerPlugin.configShowPieceCheatStatus.Value || __instance.m_hoverName == null) return;
+            if (PrefabHammerPlugin.configRequireHammerForHoverStatus.Value && !PrefabHammerPlugin.IsHoldingHammer(player)) return;
+
+            Piece piece = PrefabHammerPlugin.GetHoveringPiece(player);
+            ZNetView zNetView = piece != null ? piece.GetComponent<ZNetView>() : null;
+            if (zNetView == null || !zNetView.IsValid()) return;
+
+            ZDO zdo = zNetView.GetZDO();
+            string status = zdo.GetBool("PH_FreeBuild", false) ? "[FreeBuild]" : zdo.GetBool(ZDOVars.s_cheated, false) ? "[Cheated]" : "[Clean]";
+            __instance.m_hoverName.text += " " + status;
+        }
+    }
+
+    [HarmonyPatch(typeof(Piece), "DropResources")]
+    public static class Piece_DropResources_Patch
+    {
+        /// <summary>
+        /// A piece placed under free build drops nothing when dismantled, unless FreeBuildDropResources
+        /// is set; then its drops are marked cheated. Other pieces drop as before.
+        /// </summary>
+        public static bool Prefix(Piece __instance)
+        {
+            ZNetView zNetView = __instance.GetComponent<ZNetView>();
+            if (zNetView == null || !zNetView.IsValid() || !zNetView.GetZDO().GetBool("PH_FreeBuild", false)) return true;
+            if (!PrefabHammerPlugin.configFreeBuildDropResources.Value) return false;
+
+            zNetView.GetZDO().Set(ZDOVars.s_cheated, true);
+            return true;
+        }
+    }
 }

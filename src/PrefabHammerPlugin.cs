@@ -93,6 +93,9 @@ namespace PrefabHammer
         public static Piece.PieceCategory PrefabCategory = (Piece.PieceCategory)10;
 
         private static bool m_isRefreshingAvailablePieces = false;
+        private static bool m_draggingRequirements = false;
+        private static Vector3 m_dragStartMouse = Vector3.zero;
+        private static ZRoutedRpc m_registeredRpc = null;
 
         private void Awake()
         {
@@ -314,6 +317,18 @@ configRequireHammerForHoverStatus = Config.Bind("General", "RequireHammerForHove
 
         private void Update()
         {
+            if (ZRoutedRpc.instance != null && ZRoutedRpc.instance != m_registeredRpc)
+            {
+                m_registeredRpc = ZRoutedRpc.instance;
+                ZRoutedRpc.instance.Register<ZPackage>("PrefabHammer_TradeInvite", RPC_PrefabHammer_TradeInvite);
+                ZRoutedRpc.instance.Register<ZPackage>("PrefabHammer_TradeInviteResponse", RPC_PrefabHammer_TradeInviteResponse);
+                ZRoutedRpc.instance.Register<ZPackage>("PrefabHammer_SendLibraryHashes", RPC_PrefabHammer_SendLibraryHashes);
+                ZRoutedRpc.instance.Register<ZPackage>("PrefabHammer_TradeOfferUpdate", RPC_PrefabHammer_TradeOfferUpdate);
+                ZRoutedRpc.instance.Register<ZPackage>("PrefabHammer_TradeLockUpdate", RPC_PrefabHammer_TradeLockUpdate);
+                ZRoutedRpc.instance.Register<ZPackage>("PrefabHammer_TradeAccept", RPC_PrefabHammer_TradeAccept);
+                ZRoutedRpc.instance.Register<ZPackage>("PrefabHammer_TradeCancel", RPC_PrefabHammer_TradeCancel);
+                ZRoutedRpc.instance.Register<ZPackage>("PrefabHammer_TradePayload", RPC_PrefabHammer_TradePayload);
+            }
             UpdateZdoModState();
             PrefabHammerManagerUi.Update();
 
@@ -459,23 +474,7 @@ configRequireHammerForHoverStatus = Config.Bind("General", "RequireHammerForHove
                         if (IsShortcutDown(configSaveHotkey.Value))
                         {
                             if (PrefabHammerManagerUi.IsOpen) return;
-                            Piece target = GetHoveringPiece(Player.m_localPlayer);
-                            if (target != null)
-                            {
-                                m_targetAnchorPiece = target;
-                                m_newPrefabName = "Prefab_" + System.DateTime.Now.ToString("yyyyMMdd_HHmmss");
-                                PrefabHammerManagerUi.Show(0);
-                            }
-                            else if (m_selectedPieces != null && m_selectedPieces.Count > 0)
-                            {
-                                m_targetAnchorPiece = null;
-                                m_newPrefabName = "Prefab_" + System.DateTime.Now.ToString("yyyyMMdd_HHmmss");
-                                PrefabHammerManagerUi.Show(0);
-                            }
-                            else
-                            {
-                                Player.m_localPlayer.Message(MessageHud.MessageType.Center, "No piece hovered. Target a piece first.");
-                            }
+                            OpenSaveTab();
                         }
 
                         if (UnityEngine.Input.GetKeyDown(configSelectHotkey.Value.MainKey))
@@ -573,6 +572,65 @@ configRequireHammerForHoverStatus = Config.Bind("General", "RequireHammerForHove
             }
         }
 
+        /// <summary>
+        /// What the save hotkey and the /prefabsave chat command do: the hovered piece, or else the
+        /// selection, opens the Save tab.
+        /// </summary>
+        public static void OpenSaveTab()
+        {
+            Piece target = GetHoveringPiece(Player.m_localPlayer);
+            if (target != null)
+            {
+                m_targetAnchorPiece = target;
+                m_newPrefabName = "Prefab_" + System.DateTime.Now.ToString("yyyyMMdd_HHmmss");
+                PrefabHammerManagerUi.Show(0);
+            }
+            else if (m_selectedPieces != null && m_selectedPieces.Count > 0)
+            {
+                m_targetAnchorPiece = null;
+                m_newPrefabName = "Prefab_" + System.DateTime.Now.ToString("yyyyMMdd_HHmmss");
+                PrefabHammerManagerUi.Show(0);
+            }
+            else
+            {
+                Player.m_localPlayer.Message(MessageHud.MessageType.Center, "No piece hovered. Target a piece first.");
+            }
+        }
+
+        /// <summary>
+        /// In build mode, places the Hud's requirements display at the configured offset. A left-button
+        /// drag that starts on it with the drag key held (none with None) moves it, and the release
+        /// stores and saves the new position.
+        /// </summary>
+        public static void UpdateRequirementsDisplay(Hud hud)
+        {
+            if (!configEnabled.Value || hud.m_requirementItems == null || hud.m_requirementItems.Length == 0) return;
+            RectTransform display = hud.m_requirementItems[0].transform.parent as RectTransform;
+            if (display == null || !display.gameObject.activeInHierarchy) return;
+
+            KeyCode dragKey = configRequirementsDragKey.Value;
+            if (!m_draggingRequirements && UnityEngine.Input.GetMouseButtonDown(0) && (dragKey == KeyCode.None || UnityEngine.Input.GetKey(dragKey)) &&
+                RectTransformUtility.RectangleContainsScreenPoint(display, UnityEngine.Input.mousePosition))
+            {
+                m_draggingRequirements = true;
+                m_dragStartMouse = UnityEngine.Input.mousePosition;
+            }
+
+            Vector2 position = new Vector2(configRequirementsPosX.Value, configRequirementsPosY.Value);
+            if (m_draggingRequirements)
+            {
+                position += (Vector2)(UnityEngine.Input.mousePosition - m_dragStartMouse);
+                if (!UnityEngine.Input.GetMouseButton(0))
+                {
+                    m_draggingRequirements = false;
+                    configRequirementsPosX.Value = position.x;
+                    configRequirementsPosY.Value = position.y;
+                    m_configFileInstance.Save();
+                }
+            }
+            display.anchoredPosition = position;
+        }
+
         public static void ClearSelection()
         {
             if (m_selectedPieces != null && m_selectedPieces.Count > 0)
@@ -634,7 +692,7 @@ configRequireHammerForHoverStatus = Config.Bind("General", "RequireHammerForHove
                     foreach (var cat in pt.m_categories)
                     {
                         int val = (int)cat;
-                        if (val != 100 && val > maxCat)
+                        if (val != 100 && val > maxCat && cat != PrefabCategory)
                         {
                             maxCat = val;
                         }
@@ -1448,13 +1506,13 @@ configRequireHammerForHoverStatus = Config.Bind("General", "RequireHammerForHove
                 BlueprintComponent comp = bp.components[i];
                 sb.Append("    {\n");
                 sb.Append("      \"prefabName\": \"" + EscapeJson(comp.prefabName) + "\",\n");
-                sb.Append("      \"posX\": " + comp.posX.ToString("F4") + ",\n");
-                sb.Append("      \"posY\": " + comp.posY.ToString("F4") + ",\n");
-                sb.Append("      \"posZ\": " + comp.posZ.ToString("F4") + ",\n");
-                sb.Append("      \"rotX\": " + comp.rotX.ToString("F4") + ",\n");
-                sb.Append("      \"rotY\": " + comp.rotY.ToString("F4") + ",\n");
-                sb.Append("      \"rotZ\": " + comp.rotZ.ToString("F4") + ",\n");
-                sb.Append("      \"rotW\": " + comp.rotW.ToString("F4") + "\n");
+                sb.Append("      \"posX\": " + comp.posX.ToString("F4", System.Globalization.CultureInfo.InvariantCulture) + ",\n");
+                sb.Append("      \"posY\": " + comp.posY.ToString("F4", System.Globalization.CultureInfo.InvariantCulture) + ",\n");
+                sb.Append("      \"posZ\": " + comp.posZ.ToString("F4", System.Globalization.CultureInfo.InvariantCulture) + ",\n");
+                sb.Append("      \"rotX\": " + comp.rotX.ToString("F4", System.Globalization.CultureInfo.InvariantCulture) + ",\n");
+                sb.Append("      \"rotY\": " + comp.rotY.ToString("F4", System.Globalization.CultureInfo.InvariantCulture) + ",\n");
+                sb.Append("      \"rotZ\": " + comp.rotZ.ToString("F4", System.Globalization.CultureInfo.InvariantCulture) + ",\n");
+                sb.Append("      \"rotW\": " + comp.rotW.ToString("F4", System.Globalization.CultureInfo.InvariantCulture) + "\n");
                 sb.Append("    }");
                 if (i < bp.components.Length - 1)
                 {
@@ -2971,6 +3029,7 @@ namespace PrefabHammer {
             // Any exception is dropped so this patch never breaks the game's UpdateBuild.
             try {
                 Hud_Awake_Patch.ReparentCustomTabs(__instance);
+                PrefabHammerPlugin.UpdateRequirementsDisplay(__instance);
             } catch (Exception) {
             }
         }

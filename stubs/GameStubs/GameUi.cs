@@ -61,7 +61,7 @@ public class Hud : MonoBehaviour
     {
         instance = this;
         m_hoverName = StubUi.Text(StubUi.Rect("Crosshair", transform, Vector2.zero, new Vector2(40f, 40f)), "HoverName", "");
-        m_buildHud = StubUi.Rect("BuildHud", transform, new Vector2(0f, -400f), new Vector2(400f, 100f)).gameObject;
+        m_buildHud = StubUi.Rect("BuildHud", transform, Vector2.zero, new Vector2(400f, 100f)).gameObject;
         RectTransform requirements = StubUi.Rect("Requirements", m_buildHud.transform, new Vector2(0f, -60f), new Vector2(300f, 60f));
         m_requirementItems = Enumerable.Range(0, 4).Select(i => StubUi.Text(requirements, "Requirement" + i, "").gameObject).ToArray();
 
@@ -186,8 +186,9 @@ public class BuildUi : MonoBehaviour
         }
         m_tagContainer = StubUi.Rect("Tags", m_root.transform, new Vector2(0f, 270f), new Vector2(900f, 40f));
         m_pieceContainer = StubUi.Rect("Pieces", m_root.transform, Vector2.zero, new Vector2(900f, 500f));
-        m_root.SetActive(false);
     }
+
+    private void Start() => m_root.SetActive(false);
 
     private void OnDestroy() => instance = instance == this ? null : instance;
 
