@@ -119,6 +119,8 @@ namespace Example
                         while (Time.time < until) EngineLoop.RunFrame();
                         break;
                     case "frames": Frames(int.Parse(a[1])); break;
+                    case "inspect": PrefabHammerPlugin.InspectWorldOrigin(F(a[1])); break;
+                    case "clean": PrefabHammerPlugin.CleanWorldOrigin(F(a[1])); break;
                     default: Console.WriteLine("Unknown command: " + a[0]); return true;
                 }
             }

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Example;
 using HarmonyLib;
 using PrefabHammer;
@@ -17,6 +18,7 @@ namespace Tests
     public sealed class Harness : IDisposable
     {
         private static readonly TextWriter s_console = Console.Out;
+        private static System.Collections.Generic.Dictionary<FieldInfo, object> s_initial;
         private readonly StringWriter m_out = new StringWriter();
         public readonly string Dir = Path.Combine(Path.GetTempPath(), "ph-" + Guid.NewGuid().ToString("N"));
         public readonly World World;
@@ -25,9 +27,13 @@ namespace Tests
         public Harness(string name = "Builder", string mods = null, string config = null)
         {
             new Harmony("com.prefabhammer").UnpatchAll("com.prefabhammer");
-            foreach (Type t in typeof(PrefabHammerPlugin).Assembly.GetTypes().Where(t => !t.ContainsGenericParameters))
+            s_initial ??= typeof(PrefabHammerPlugin).Assembly.GetTypes().Where(t => !t.ContainsGenericParameters)
+                .SelectMany(t => t.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
+                .Where(f => !f.IsLiteral && !f.IsInitOnly).ToDictionary(f => f, f => f.GetValue(null));
+            foreach (var field in s_initial)
             {
-                t.TypeInitializer?.Invoke(null, null);
+                field.Key.SetValue(null, field.Value);
+                field.Value?.GetType().GetMethod("Clear", Type.EmptyTypes)?.Invoke(field.Value, null);
             }
             if (config != null)
             {
@@ -51,6 +57,12 @@ namespace Tests
                 Commands.Run(line);
             }
             return m_out.ToString().Substring(start);
+        }
+
+        /// <summary>Builds a wood floor at the origin and a wall beside it turned 90 degrees, and saves them as a blueprint.</summary>
+        public string SaveHut(string name = "Hut")
+        {
+            return Run("build wood_floor 0 0 0", "build wood_wall 1 1 0 90", "hover 1", "press K", "type " + name, "press Return", "click Close", "hover none");
         }
 
         public void Dispose()
