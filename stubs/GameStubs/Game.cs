@@ -163,7 +163,6 @@ public class Inventory
     public int NrOfItems() => m_inventory.Count;
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
     public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
-    public int CountItems(string name) => m_inventory.Where(i => i.m_shared.m_name == name).Sum(i => i.m_stack);
 
     /// <summary>Merges into a stack of the same item and cheated flag, else takes a free slot.</summary>
     public bool AddItem(ItemDrop.ItemData item)

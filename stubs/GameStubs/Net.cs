@@ -84,7 +84,6 @@ public class ZDO
     public bool GetBool(string key, bool defaultValue) => m_values.TryGetValue(key, out object v) && v is bool b ? b : defaultValue;
     public bool GetBool(int hash, bool defaultValue) => m_hashValues.TryGetValue(hash, out object v) && v is bool b ? b : defaultValue;
     public long GetLong(string key, long defaultValue) => m_values.TryGetValue(key, out object v) && v is long l ? l : defaultValue;
-    public string GetString(string key, string defaultValue) => m_values.TryGetValue(key, out object v) && v is string s ? s : defaultValue;
     public long GetOwner() => m_owner;
     public void SetOwner(long owner) => m_owner = owner;
     public int GetPrefab() => m_prefab;
@@ -111,8 +110,6 @@ public class ZDOMan
         m_objects[zdo.m_uid] = zdo;
         return zdo;
     }
-
-    public ZDO GetZDO(ZDOID id) => m_objects.TryGetValue(id, out ZDO zdo) ? zdo : null;
 
     public void DestroyZDO(ZDO zdo)
     {

@@ -543,10 +543,8 @@ namespace UnityEngine
 
         public static bool GetKey(KeyCode key) => s_held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => s_held.Contains(key) && !s_previous.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => !s_held.Contains(key) && s_previous.Contains(key);
         public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
     }
 
     public enum CursorLockMode { None, Locked, Confined }
