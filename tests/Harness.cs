@@ -45,6 +45,7 @@ namespace Tests
             Commands = new Commands(World);
         }
 
+        public string Output => m_out.ToString();
         public string ConfigDir => Path.Combine(Dir, "BepInEx", "config");
         public string BlueprintsDir => Path.Combine(ConfigDir, "PrefabHammer", "Blueprints");
 
