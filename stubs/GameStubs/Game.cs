@@ -1,5 +1,5 @@
 // Stand-in for the game's own classes (global namespace, GUIFramework and Splatform): pieces and
-// piece tables, items, inventories and containers, the player, the Hud and the build menu. The game
+// piece tables, items, inventories and containers, the player, the chat and the build menu's tabs. The game
 // can't run here; each member is written from the plug-in's and the start program's calls.
 using System;
 using System.Collections.Generic;
@@ -362,11 +362,9 @@ public class Game : MonoBehaviour
 public class MusicMan : MonoBehaviour
 {
     public static MusicMan instance;
-    private float m_combatTimer;
+    private float m_combatTimer; // read by the plug-in through reflection; no combat music plays in this world
     private void Awake() => instance = this;
     private void OnDestroy() => instance = instance == this ? null : instance;
-    public void SetCombatTimer(float seconds) => m_combatTimer = seconds;
-    private void Update() => m_combatTimer = Mathf.Max(0f, m_combatTimer - Time.deltaTime);
 }
 
 public class MessageHud
@@ -379,11 +377,10 @@ public enum GlobalKeys { NoCraftCost, NoMap }
 public class ZoneSystem : MonoBehaviour
 {
     public static ZoneSystem instance;
-    private readonly HashSet<GlobalKeys> m_globalKeys = new HashSet<GlobalKeys>();
+    private readonly HashSet<GlobalKeys> m_globalKeys = new HashSet<GlobalKeys>(); // this world sets none
     private void Awake() => instance = this;
     private void OnDestroy() => instance = instance == this ? null : instance;
     public bool GetGlobalKey(GlobalKeys key) => m_globalKeys.Contains(key);
-    public void SetGlobalKey(GlobalKeys key) => m_globalKeys.Add(key);
 }
 
 public class Localization
