@@ -1846,7 +1846,7 @@ configRequireHammerForHoverStatus = Config.Bind("General", "RequireHammerForHove
             int removedCount = 0;
             Player player = Player.m_localPlayer;
             bool isModMode = (player != null && player.NoCostCheat()) || 
-                             (ZoneSystem.instance != null && ZoneSystem.instance.GetGlobalKey(GlobalKeys.NoMap));
+                             (ZoneSystem.instance != null && ZoneSystem.instance.GetGlobalKey(GlobalKeys.NoCraftCost));
             bool dropResources = !record.wasFreeBuild && !isModMode;
 
             if (record.pieces != null)
@@ -2433,7 +2433,7 @@ configRequireHammerForHoverStatus = Config.Bind("General", "RequireHammerForHove
 
         public static void RPC_PrefabHammer_TradePayload(long sender, ZPackage pkg)
         {
-            if (pkg == null || m_tradeState == TradeState.Idle || m_tradePartnerPeerID != sender) return;
+            if (pkg == null || m_tradeState != TradeState.Finalizing || m_tradePartnerPeerID != sender) return;
 
             try
             {

@@ -81,6 +81,11 @@ namespace Tests
             Assert.Contains("DROP Wood 10 (20.00, 0.50, 0.00)", drops);
             Assert.Contains("CRATE CargoCrate(Clone) (20.00, 0.50, 0.00): Wood 30, Stone 5\n", drops);
             Assert.DoesNotContain("(10.00", drops);
+
+            h.Run("place 30 0 0", "wait 1");
+            ZoneSystem.instance.m_globalKeys.Add(GlobalKeys.NoCraftCost);
+            PrefabHammerPlugin.UndoPlacement(0);
+            Assert.DoesNotContain("(30.00", h.Run("frames 1", "drops"));
         }
 
         [Fact]

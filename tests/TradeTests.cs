@@ -147,6 +147,22 @@ namespace Tests
         }
 
         [Fact]
+        public void APayloadBeforeBothAcceptIsNotSaved()
+        {
+            using var alice = new Harness("Alice");
+            alice.SaveHut();
+            var invite = new ZPackage();
+            invite.Write("Bob");
+            PrefabHammerPlugin.RPC_PrefabHammer_TradeInvite(7, new ZPackage(invite.GetArray()));
+            var payload = new ZPackage();
+            payload.Write(1);
+            payload.Write("Gift");
+            payload.Write(PrefabHammerPlugin.CompressString(PrefabHammerPlugin.SerializeBlueprint(PrefabHammerPlugin.m_loadedBlueprints["Hut"])));
+            PrefabHammerPlugin.RPC_PrefabHammer_TradePayload(7, new ZPackage(payload.GetArray()));
+            Assert.False(File.Exists(Path.Combine(alice.BlueprintsDir, "Gift.json")));
+        }
+
+        [Fact]
         public void ATradeIsCancelledByEachOfItsEndings()
         {
             using var alice = new Harness("Alice");

@@ -372,12 +372,12 @@ public class MessageHud
     public enum MessageType { TopLeft = 1, Center = 2 }
 }
 
-public enum GlobalKeys { NoCraftCost, NoMap }
+public enum GlobalKeys { NoCraftCost }
 
 public class ZoneSystem : MonoBehaviour
 {
     public static ZoneSystem instance;
-    private readonly HashSet<GlobalKeys> m_globalKeys = new HashSet<GlobalKeys>(); // this world sets none
+    public readonly HashSet<GlobalKeys> m_globalKeys = new HashSet<GlobalKeys>(); // this world sets none; a test may
     private void Awake() => instance = this;
     private void OnDestroy() => instance = instance == this ? null : instance;
     public bool GetGlobalKey(GlobalKeys key) => m_globalKeys.Contains(key);
