@@ -421,16 +421,16 @@ configRequireHammerForHoverStatus = Config.Bind("General", "RequireHammerForHove
                         PieceTable buildPieces = GetBuildPieces(Player.m_localPlayer);
                         if (buildPieces != null && buildPieces.m_pieces != null)
                         {
-                            bool missing = false;
+                            bool hasCustomPiece = false;
                             foreach (var piece in buildPieces.m_pieces)
                             {
                                 if (piece != null && piece.name.StartsWith("PrefabHammerPiece_"))
                                 {
-                                    missing = true;
+                                    hasCustomPiece = true;
                                     break;
                                 }
                             }
-                            if (!missing)
+                            if (!hasCustomPiece)
                             {
                                 string dir = GetBlueprintsDir();
                                 if (Directory.Exists(dir) && Directory.GetFiles(dir, "*.json").Length > 0)
@@ -481,9 +481,9 @@ configRequireHammerForHoverStatus = Config.Bind("General", "RequireHammerForHove
                         {
                             if (m_showSaveGui) return;
 
-                            bool isPlainKey = (UnityEngine.Input.GetKey(KeyCode.LeftShift) || UnityEngine.Input.GetKey(KeyCode.RightShift) ||
+                            bool isModifiedKey = (UnityEngine.Input.GetKey(KeyCode.LeftShift) || UnityEngine.Input.GetKey(KeyCode.RightShift) ||
                                               UnityEngine.Input.GetKey(KeyCode.LeftControl) || UnityEngine.Input.GetKey(KeyCode.RightControl)) && !IsShortcutDown(configSelectHotkey.Value);
-                            if (isPlainKey)
+                            if (isModifiedKey)
                             {
                                 bool hasSelection = (m_selectedPieces != null && m_selectedPieces.Count > 0) || (m_movingDayZDOIDs != null && m_movingDayZDOIDs.Count > 0);
                                 if (hasSelection)
@@ -692,7 +692,7 @@ configRequireHammerForHoverStatus = Config.Bind("General", "RequireHammerForHove
                     foreach (var cat in pt.m_categories)
                     {
                         int val = (int)cat;
-                        if (val != 100 && val > maxCat && cat != PrefabCategory)
+                        if (cat != Piece.PieceCategory.All && val > maxCat && cat != PrefabCategory)
                         {
                             maxCat = val;
                         }
@@ -735,9 +735,8 @@ configRequireHammerForHoverStatus = Config.Bind("General", "RequireHammerForHove
 
             if (selectedPieces != null && selectedPieces.Count > 0)
             {
-                foreach (var p in selectedPieces)
+                foreach (var piece in selectedPieces)
                 {
-                    Piece piece = p;
                     if (piece == null) continue;
                     string prefabName = GetPrefabName(piece.gameObject);
                     if (prefabName.StartsWith("PrefabHammerPiece_")) continue;
@@ -749,9 +748,8 @@ configRequireHammerForHoverStatus = Config.Bind("General", "RequireHammerForHove
                 if (target == null) return false;
                 Vector3 hoverPos = target.transform.position;
                 var allPieces = GetAllPieces();
-                foreach (Piece p in allPieces)
+                foreach (Piece piece in allPieces)
                 {
-                    Piece piece = p;
                     if (piece == null) continue;
                     float dist = Vector3.Distance(piece.transform.position, hoverPos);
                     if (dist <= radius)
@@ -767,9 +765,8 @@ configRequireHammerForHoverStatus = Config.Bind("General", "RequireHammerForHove
 
             Piece anchorPiece = pieces[0];
             float minY = anchorPiece.transform.position.y;
-            foreach (Piece p in pieces)
+            foreach (Piece piece in pieces)
             {
-                Piece piece = p;
                 if (piece.transform.position.y < minY)
                 {
                     minY = piece.transform.position.y;
@@ -783,9 +780,8 @@ configRequireHammerForHoverStatus = Config.Bind("General", "RequireHammerForHove
 
             List<BlueprintComponent> components = new List<BlueprintComponent>();
 
-            foreach (Piece p in pieces)
+            foreach (Piece piece in pieces)
             {
-                Piece piece = p;
                 BlueprintComponent comp = new BlueprintComponent();
                 comp.prefabName = GetPrefabName(piece.gameObject);
                 
@@ -1046,7 +1042,7 @@ configRequireHammerForHoverStatus = Config.Bind("General", "RequireHammerForHove
                         CraftingStation foundStation = null;
                         Sprite foundIcon = null;
                         EffectList foundPlaceEffect = null;
-                        Piece.UsageTagFlags foundUsage = (Piece.UsageTagFlags)0;
+                        Piece.UsageTagFlags foundUsage = 0;
 
                         foreach (var comp in bp.components)
                         {
@@ -1059,8 +1055,8 @@ configRequireHammerForHoverStatus = Config.Bind("General", "RequireHammerForHove
                                     foundUsage |= sub.m_usage;
                                     if (sub.m_craftingStation != null)
                                     {
-                                        string styleName = sub.m_craftingStation.name.ToLower();
-                                        if (foundStation == null || styleName.Contains("forge") || styleName.Contains("stonecutter"))
+                                        string stationName = sub.m_craftingStation.name.ToLower();
+                                        if (foundStation == null || stationName.Contains("forge") || stationName.Contains("stonecutter"))
                                         {
                                             foundStation = sub.m_craftingStation;
                                         }
@@ -1077,12 +1073,12 @@ configRequireHammerForHoverStatus = Config.Bind("General", "RequireHammerForHove
                             }
                         }
 
-                        if (foundUsage == (Piece.UsageTagFlags)0)
+                        if (foundUsage == 0)
                         {
                             foundUsage = Piece.UsageTagFlags.HammerPiece | Piece.UsageTagFlags.Repair;
                         }
 
-                        piece.m_usage = foundUsage | (Piece.UsageTagFlags)268435456; // Custom prefab tag
+                        piece.m_usage = foundUsage | BuildUi_Awake_Patch.PrefabUsageFlag;
                         piece.m_craftingStation = foundStation;
                         piece.m_icon = foundIcon;
                         piece.m_placeEffect = foundPlaceEffect;
@@ -1428,8 +1424,7 @@ configRequireHammerForHoverStatus = Config.Bind("General", "RequireHammerForHove
                 UnityEngine.Object.DestroyImmediate(rt);
                 UnityEngine.Object.DestroyImmediate(renderRoot);
 
-                Sprite sprite = Sprite.Create(icon, new Rect(0, 0, size, size), new Vector2(0.5f, 0.5f), 100f);
-                return sprite;
+                return Sprite.Create(icon, new Rect(0, 0, size, size), new Vector2(0.5f, 0.5f), 100f);
             }
             catch (Exception ex)
             {
@@ -1619,10 +1614,9 @@ configRequireHammerForHoverStatus = Config.Bind("General", "RequireHammerForHove
 
         private static bool IsShortcutDown(BepInEx.Configuration.KeyboardShortcut shortcut)
         {
-            KeyCode mainKey = shortcut.MainKey;
-            if (mainKey == KeyCode.None) return false;
+            KeyCode primary = shortcut.MainKey;
+            if (primary == KeyCode.None) return false;
 
-            KeyCode primary = mainKey;
             List<KeyCode> modifiers = new List<KeyCode>(shortcut.Modifiers);
 
             if ((primary == KeyCode.LeftControl || primary == KeyCode.RightControl ||
@@ -1845,9 +1839,9 @@ configRequireHammerForHoverStatus = Config.Bind("General", "RequireHammerForHove
 
             int removedCount = 0;
             Player player = Player.m_localPlayer;
-            bool isModMode = (player != null && player.NoCostCheat()) || 
+            bool isFreeBuild = (player != null && player.NoCostCheat()) || 
                              (ZoneSystem.instance != null && ZoneSystem.instance.GetGlobalKey(GlobalKeys.NoCraftCost));
-            bool dropResources = !record.wasFreeBuild && !isModMode;
+            bool dropResources = !record.wasFreeBuild && !isFreeBuild;
 
             if (record.pieces != null)
             {
@@ -1968,13 +1962,13 @@ configRequireHammerForHoverStatus = Config.Bind("General", "RequireHammerForHove
                             break;
                         }
 
-                        Inventory cratInv = spawnedContainer.GetInventory();
+                        Inventory crateInv = spawnedContainer.GetInventory();
                         List<ItemDrop.ItemData> movedItems = new List<ItemDrop.ItemData>();
 
                         foreach (var item in itemsToTake)
                         {
                             int originalStack = item.m_stack;
-                            cratInv.MoveItemToThis(inv, item);
+                            crateInv.MoveItemToThis(inv, item);
                             if (!inv.ContainsItem(item) || item.m_stack < originalStack)
                             {
                                 movedItems.Add(item);
@@ -2215,7 +2209,7 @@ configRequireHammerForHoverStatus = Config.Bind("General", "RequireHammerForHove
             Vector3 origin = Vector3.zero;
 
             Collider[] hits = Physics.OverlapSphere(origin, radius);
-            HashSet<GameObject> destroyed = new HashSet<GameObject>();
+            HashSet<GameObject> scannedRoots = new HashSet<GameObject>();
             int purgedCount = 0;
 
             foreach (var col in hits)
@@ -2225,8 +2219,8 @@ configRequireHammerForHoverStatus = Config.Bind("General", "RequireHammerForHove
                 ZNetView zn = col.GetComponentInParent<ZNetView>();
                 GameObject target = zn != null ? zn.gameObject : col.transform.root.gameObject;
 
-                if (destroyed.Contains(target)) continue;
-                destroyed.Add(target);
+                if (scannedRoots.Contains(target)) continue;
+                scannedRoots.Add(target);
 
                 float dist = Vector3.Distance(target.transform.position, origin);
                 string name = target.name.Replace("(Clone)", "").Trim();
@@ -2368,8 +2362,8 @@ configRequireHammerForHoverStatus = Config.Bind("General", "RequireHammerForHove
 
             for (int i = 0; i < count; i++)
             {
-                string hash = pkg.ReadString();
-                m_theirTradeOffer.Add(hash);
+                string name = pkg.ReadString();
+                m_theirTradeOffer.Add(name);
             }
 
             if (m_myTradeLock)
@@ -2498,9 +2492,9 @@ configRequireHammerForHoverStatus = Config.Bind("General", "RequireHammerForHove
 
             ZPackage pkg = new ZPackage();
             pkg.Write(m_myTradeOffer.Count);
-            foreach (var hash in m_myTradeOffer)
+            foreach (var name in m_myTradeOffer)
             {
-                pkg.Write(hash);
+                pkg.Write(name);
             }
 
             ZRoutedRpc.instance.InvokeRoutedRPC(m_tradePartnerPeerID, "PrefabHammer_TradeOfferUpdate", pkg);
@@ -2532,11 +2526,11 @@ configRequireHammerForHoverStatus = Config.Bind("General", "RequireHammerForHove
             {
                 ZPackage pkg = new ZPackage();
                 pkg.Write(m_myTradeOffer.Count);
-                foreach (var hash in m_myTradeOffer)
+                foreach (var name in m_myTradeOffer)
                 {
-                    pkg.Write(hash);
+                    pkg.Write(name);
                     string jsonStr = "";
-                    if (m_loadedBlueprints.TryGetValue(hash, out Blueprint bp))
+                    if (m_loadedBlueprints.TryGetValue(name, out Blueprint bp))
                     {
                         jsonStr = SerializeBlueprint(bp);
                     }
