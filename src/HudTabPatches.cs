@@ -137,7 +137,7 @@ namespace PrefabHammer {
 
             float shiftAmount = -35.0f;
 
-            // 1. Sanity Clean Trackers if any stale references died on map transition
+            // Sanity Clean Trackers if any stale references died on map transition
             var deadPos = new List<RectTransform>();
             // Destroyed Unity objects compare equal to null through Unity's == overload, while the
             // dictionary still holds their references. They are removed so the dictionaries do not
@@ -153,14 +153,14 @@ namespace PrefabHammer {
             }
             foreach (var dead in deadSize) m_originalSizes.Remove(dead);
 
-            // 2. Grow the enclosing menu frame by 35.0f height to contain double rows
+            // Grow the enclosing menu frame by 35.0f height to contain double rows
             RectTransform windowRT = windowRoot.GetComponent<RectTransform>();
             if (windowRT != null) {
                 // The window grows by the same 35 that the controls below are pushed down by.
                 ApplySizeDeltaY(windowRT, shift, 35.0f);
             }
 
-            // 3. Process elements inside tabBkg below the tab row
+            // Process elements inside tabBkg below the tab row
             RectTransform tabRowRT = tabRowRoot.GetComponent<RectTransform>();
             if (tabRowRT != null) {
                 // Only children more than 5 units below the tab row's local y are moved. A shifted
@@ -181,10 +181,10 @@ namespace PrefabHammer {
                 }
             }
 
-            // 4. Process elements inside windowRoot below tabBkg (e.g. search text boxes, channel buttons)
-            RectTransform tabBkgRT2 = tabBkg.GetComponent<RectTransform>();
-            if (tabBkgRT2 != null) {
-                float tabBkgThreshold2 = tabBkgRT2.localPosition.y;
+            // Process elements inside windowRoot below tabBkg (e.g. search text boxes, channel buttons)
+            RectTransform tabBkgRT = tabBkg.GetComponent<RectTransform>();
+            if (tabBkgRT != null) {
+                float tabBkgThreshold = tabBkgRT.localPosition.y;
                 for (int i = 0; i < windowRoot.childCount; i++) {
                     Transform child = windowRoot.GetChild(i);
                     if (child == null || child == tabBkg || child.gameObject.name == "PrefabHammer_SecondTabRow") continue;
@@ -200,7 +200,7 @@ namespace PrefabHammer {
 
                     if (isBackground) {
                         ApplySizeDeltaY(childRT, shift, 35.0f); // Grow background frames
-                    } else if (childRT.localPosition.y < tabBkgThreshold2 - 5.0f) {
+                    } else if (childRT.localPosition.y < tabBkgThreshold - 5.0f) {
                         ApplyShift(childRT, shift, shiftAmount); // Push controls down
                     }
                 }
@@ -236,7 +236,7 @@ namespace PrefabHammer {
                 layoutGroup.enabled = true;
             }
 
-            // 1. Create a dedicated second row container inside the tab backdrop
+            // Create a dedicated second row container inside the tab backdrop
             if (m_secondRow == null || m_secondRow.transform.parent != parent.parent) {
                 if (m_secondRow != null) {
                     UnityEngine.Object.DestroyImmediate(m_secondRow);

@@ -125,7 +125,7 @@ namespace PrefabHammer
             
             try
             {
-                // 1. Inject Prefab category tag into ByUsagePieceList using bit 28 (2^28)
+                // Inject Prefab category tag into ByUsagePieceList using bit 28 (2^28)
                 FieldInfo pieceListsField = typeof(BuildUi).GetField("m_pieceLists", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
                 if (pieceListsField == null) return;
 
@@ -153,7 +153,7 @@ namespace PrefabHammer
                 // position, so the prefab list has to stay where it was appended.
                 int tabIndex = pieceLists.Count - 1;
 
-                // 2. Dynamically clone an existing tab button to guarantee horizontal layout parity
+                // Dynamically clone an existing tab button to guarantee horizontal layout parity
                 FieldInfo tabContainerField = typeof(BuildUi).GetField("m_tabContainer", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
                 FieldInfo tabButtonsField = typeof(BuildUi).GetField("m_tabButtons", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
                 FieldInfo tabHandlerField = typeof(BuildUi).GetField("m_tabHandler", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);

@@ -45,14 +45,14 @@ namespace PrefabHammer
             }
 
             // Destroy visual dummy meshes and any collider to prevent them from absorbing hammer clicks!
-            Transform visual = base.transform.Find("Visual");
+            Transform visual = transform.Find("Visual");
             if (visual != null)
             {
                 GameObject.Destroy(visual.gameObject);
                 Debug.Log("[PrefabHammer] Destroyed visual dummy meshes on placed parent clone.");
             }
 
-            BoxCollider dummyCollider = base.GetComponent<BoxCollider>();
+            BoxCollider dummyCollider = GetComponent<BoxCollider>();
             if (dummyCollider != null)
             {
                 GameObject.Destroy(dummyCollider);
@@ -64,7 +64,7 @@ namespace PrefabHammer
             {
                 // Example: "PrefabHammerPiece_Tower(Clone)" becomes "Tower". Blueprint keys must
                 // be stored under this bare name.
-                string cleanName = base.gameObject.name.Replace("(Clone)", "").Replace("PrefabHammerPiece_", "").Trim();
+                string cleanName = gameObject.name.Replace("(Clone)", "").Replace("PrefabHammerPiece_", "").Trim();
                 if (PrefabHammerPlugin.m_loadedBlueprints.TryGetValue(cleanName, out Blueprint foundBlueprint))
                 {
                     blueprint = foundBlueprint;
@@ -77,14 +77,14 @@ namespace PrefabHammer
             if (blueprint == null)
             {
                 Debug.LogError("[PrefabHammer] Spawner ERROR: blueprint is null!");
-                GameObject.Destroy(base.gameObject);
+                GameObject.Destroy(gameObject);
                 return;
             }
 
             if (blueprint.components == null)
             {
                 Debug.LogError("[PrefabHammer] Spawner ERROR: blueprint.components is null!");
-                GameObject.Destroy(base.gameObject);
+                GameObject.Destroy(gameObject);
                 return;
             }
 
@@ -96,7 +96,7 @@ namespace PrefabHammer
         }
         private void Start()
         {
-            Debug.Log("[PrefabHammer] Spawner Start: name='" + base.gameObject.name + "', instanceId=" + base.gameObject.GetInstanceID() + ", wasPlaced=" + m_wasPlaced);
+            Debug.Log("[PrefabHammer] Spawner Start: name='" + gameObject.name + "', instanceId=" + gameObject.GetInstanceID() + ", wasPlaced=" + m_wasPlaced);
         }
 
         /// <summary>
@@ -108,8 +108,8 @@ namespace PrefabHammer
             int totalComponents = blueprint.components.Length;
             Debug.Log("[PrefabHammer] Spawner placing prefab piece '" + blueprint.name + "' with " + totalComponents + " components (batched).");
 
-            Vector3 basePos = base.transform.position;
-            Quaternion baseRot = base.transform.rotation;
+            Vector3 basePos = transform.position;
+            Quaternion baseRot = transform.rotation;
 
             // Stays 0 when there is no local player, and every spawned piece then gets creator 0.
             long creatorID = 0L;
@@ -151,7 +151,7 @@ namespace PrefabHammer
             FieldInfo creatorField = typeof(Piece).GetField("m_creator", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
 
             int spawnedCount = 0;
-            int framesInBatch = 0;
+            int piecesInBatch = 0;
             List<ZNetView> spawnedViews = new List<ZNetView>();
             List<WearNTear> wearNTears = new List<WearNTear>();
 
@@ -361,13 +361,13 @@ namespace PrefabHammer
                 // Only instantiated entries are counted. Missing prefabs, placeholders and failed
                 // instantiations are left out, so progress can end below the total.
                 spawnedCount++;
-                framesInBatch++;
+                piecesInBatch++;
 
-                // This counts pieces, not frames. The coroutine yields once after every batchSize
-                // spawned pieces. Skipped entries don't advance it.
-                if (framesInBatch >= batchSize)
+                // The coroutine yields once after every batchSize spawned pieces. Skipped entries
+                // don't advance it.
+                if (piecesInBatch >= batchSize)
                 {
-                    framesInBatch = 0;
+                    piecesInBatch = 0;
                     Debug.Log("[PrefabHammer] [TRACE] Batch complete: spawnedCount=" + spawnedCount + "/" + totalComponents + ". Sending message...");
                     if (Player.m_localPlayer != null)
                     {
@@ -387,7 +387,7 @@ namespace PrefabHammer
             }
 
             Debug.Log("[PrefabHammer] Re-enabling stability for " + wearNTears.Count + " WearNTear components in batches of " + batchSize + ".");
-            int enableFramesInBatch = 0;
+            int enabledInBatch = 0;
             // Second pass, also split by batchSize. The null check covers pieces destroyed during
             // the yields since they were spawned.
             foreach (WearNTear wt in wearNTears)
@@ -398,10 +398,10 @@ namespace PrefabHammer
                     wt.enabled = true;
                 }
 
-                enableFramesInBatch++;
-                if (enableFramesInBatch >= batchSize)
+                enabledInBatch++;
+                if (enabledInBatch >= batchSize)
                 {
-                    enableFramesInBatch = 0;
+                    enabledInBatch = 0;
                     yield return null;
                 }
             }
@@ -430,13 +430,13 @@ namespace PrefabHammer
 
             Debug.Log("[PrefabHammer] Spawner finished spawning " + spawnedCount + " components for '" + blueprint.name + "'. Destroying local dummy parent.");
 
-            Piece dummyPiece = base.gameObject.GetComponent<Piece>();
+            Piece dummyPiece = gameObject.GetComponent<Piece>();
             if (dummyPiece != null)
             {
                 dummyPiece.m_resources = new Piece.Requirement[0];
             }
 
-            GameObject.Destroy(base.gameObject);
+            GameObject.Destroy(gameObject);
         }
 
         /// <summary>
@@ -456,7 +456,7 @@ namespace PrefabHammer
             // An inventory returned both as the player's and by a chest mod is counted only once.
             HashSet<Inventory> processedInventories = new HashSet<Inventory>();
 
-            // 1. Scan Player Inventory
+            // Scan Player Inventory
             try
             {
                 Inventory inv = player.GetInventory();
@@ -472,9 +472,7 @@ namespace PrefabHammer
                         if (item != null && item.m_shared != null)
                         {
                             string itemName = item.m_shared.m_name;
-                            bool isCheaty = item.m_cheated;
-
-                            if (!isCheaty)
+                            if (!item.m_cheated)
                             {
                                 if (m_cleanResourceBudget.TryGetValue(itemName, out int existing))
                                 {
@@ -498,7 +496,7 @@ namespace PrefabHammer
                 Debug.LogWarning("[PrefabHammer] [BUDGET] Error scanning player inventory: " + e.Message);
             }
 
-            // 2. Scan Nearby Chests (AzuCraftyBoxes / CraftFromContainers) inventories
+            // Scan Nearby Chests (AzuCraftyBoxes / CraftFromContainers) inventories
             List<Inventory> externalInventories = GetExternalCraftFromChestsInventories(player);
             if (externalInventories != null && externalInventories.Count > 0)
             {
@@ -519,9 +517,7 @@ namespace PrefabHammer
                         if (item != null && item.m_shared != null)
                         {
                             string itemName = item.m_shared.m_name;
-                            bool isCheaty = item.m_cheated;
-
-                            if (!isCheaty)
+                            if (!item.m_cheated)
                             {
                                 if (m_cleanResourceBudget.TryGetValue(itemName, out int existing))
                                 {
@@ -565,7 +561,7 @@ namespace PrefabHammer
 
             try
             {
-                // 1. AzuCraftyBoxes
+                // AzuCraftyBoxes
                 Assembly azuAssembly = null;
                 foreach (var asm in AppDomain.CurrentDomain.GetAssemblies())
                 {
@@ -673,7 +669,7 @@ namespace PrefabHammer
                 Debug.LogWarning("[PrefabHammer] [BUDGET] Error querying AzuCraftyBoxes: " + e.Message);
             }
 
-            // 2. CraftFromContainers mod
+            // CraftFromContainers mod
             try
             {
                 Assembly cfcAssembly = null;
