@@ -618,26 +618,24 @@ namespace PrefabHammer
                     ValheimUiBuilder.CreateLabel(row.transform, recLabel, 18f, ValheimUiBuilder.ColorParchment, TextAlignmentOptions.Left, width: 520f, height: 26f);
 
                     string undoText = s_undoConfirmIndex == revIndex ? "Confirm?" : "Undo";
-                    // Same per-row copy for the undo closure.
-                    int targetRecord = revIndex;
                     var undoBtn = ValheimUiBuilder.CreateButton(row.transform, undoText, () =>
                     {
                         // Two-click undo, with the same arm-then-confirm rule as delete.
-                        if (s_undoConfirmIndex == targetRecord)
+                        if (s_undoConfirmIndex == revIndex)
                         {
                             // Execute undo
-                            PrefabHammerPlugin.UndoPlacement(targetRecord);
+                            PrefabHammerPlugin.UndoPlacement(revIndex);
                             s_undoConfirmIndex = -1;
                             Refresh();
                         }
                         else
                         {
-                            s_undoConfirmIndex = targetRecord;
+                            s_undoConfirmIndex = revIndex;
                             Refresh();
                         }
                     }, new Vector2(105f, 28f), 18f);
 
-                    if (s_undoConfirmIndex == targetRecord)
+                    if (s_undoConfirmIndex == revIndex)
                     {
                         ValheimUiBuilder.SetButtonTextColor(undoBtn, new Color(1.00f, 0.40f, 0.30f, 1f));
                     }

@@ -492,15 +492,15 @@ namespace PrefabHammer
             vgl.spacing = 6f;
             vgl.padding = new RectOffset(0, 0, 0, 0);
 
-            GameObject cmHeader = new GameObject("ColHeader", typeof(RectTransform), typeof(HorizontalLayoutGroup), typeof(LayoutElement));
-            cmHeader.transform.SetParent(col.transform, false);
-            RectTransform chrt = cmHeader.GetComponent<RectTransform>();
+            GameObject colHeader = new GameObject("ColHeader", typeof(RectTransform), typeof(HorizontalLayoutGroup), typeof(LayoutElement));
+            colHeader.transform.SetParent(col.transform, false);
+            RectTransform chrt = colHeader.GetComponent<RectTransform>();
             chrt.sizeDelta = new Vector2(335f, 32f);
-            LayoutElement chle = cmHeader.GetComponent<LayoutElement>();
+            LayoutElement chle = colHeader.GetComponent<LayoutElement>();
             chle.minWidth = 335f; chle.preferredWidth = 335f;
             chle.minHeight = 32f; chle.preferredHeight = 32f;
 
-            HorizontalLayoutGroup chgl = cmHeader.GetComponent<HorizontalLayoutGroup>();
+            HorizontalLayoutGroup chgl = colHeader.GetComponent<HorizontalLayoutGroup>();
             chgl.childControlWidth = false;
             chgl.childControlHeight = false;
             chgl.childForceExpandWidth = false;
@@ -511,13 +511,13 @@ namespace PrefabHammer
             // The header narrows from 325 to 235 to make room for the 85-wide "Add +" button. 235
             // + 8 spacing + 85 = 328, which fits in the 335 column.
             float headerLabelWidth = isMyOffer && !PrefabHammerPlugin.m_myTradeLock ? 235f : 325f;
-            ValheimUiBuilder.CreateLabel(cmHeader.transform, headerTitle, 19f, ValheimUiBuilder.ColorNorseGold, TextAlignmentOptions.MidlineLeft, headerLabelWidth, 28f, FontStyles.Bold);
+            ValheimUiBuilder.CreateLabel(colHeader.transform, headerTitle, 19f, ValheimUiBuilder.ColorNorseGold, TextAlignmentOptions.MidlineLeft, headerLabelWidth, 28f, FontStyles.Bold);
 
             // Adding and removing are offered only in this side's own column, and only while its
             // offer is unlocked.
             if (isMyOffer && !PrefabHammerPlugin.m_myTradeLock)
             {
-                ValheimUiBuilder.CreateButton(cmHeader.transform, "Add +",
+                ValheimUiBuilder.CreateButton(colHeader.transform, "Add +",
                     () => {
                         PrefabHammerPlugin.m_showAddBlueprintSelector = true;
                         Refresh();
@@ -623,11 +623,11 @@ namespace PrefabHammer
             var bpNames = new List<string>(PrefabHammerPlugin.m_loadedBlueprints.Keys);
             bpNames.RemoveAll(name => PrefabHammerPlugin.m_myTradeOffer.Contains(name));
 
-            ValheimUiBuilder.CreateScrollView(parent, new Vector2(690f, 335), out RectTransform stContent);
+            ValheimUiBuilder.CreateScrollView(parent, new Vector2(690f, 335), out RectTransform scrollContent);
 
             if (bpNames.Count == 0)
             {
-                ValheimUiBuilder.CreateLabel(stContent,
+                ValheimUiBuilder.CreateLabel(scrollContent,
                     "No additional blueprints available to add.",
                     18f, ValheimUiBuilder.ColorMutedText, TextAlignmentOptions.Center, 660f, 60f, FontStyles.Italic);
             }
@@ -642,7 +642,7 @@ namespace PrefabHammer
                     bool alreadyOwned = !string.IsNullOrEmpty(bpHash) && PrefabHammerPlugin.m_theirLibraryHashes.Contains(bpHash);
 
                     GameObject row = new GameObject($"AddRow_{bpName}", typeof(RectTransform), typeof(Image), typeof(HorizontalLayoutGroup), typeof(LayoutElement));
-                    row.transform.SetParent(stContent, false);
+                    row.transform.SetParent(scrollContent, false);
 
                     RectTransform rt = row.GetComponent<RectTransform>();
                     rt.sizeDelta = new Vector2(0, 34f);
@@ -685,13 +685,12 @@ namespace PrefabHammer
                     }
                     else
                     {
-                        var capturedBpName = bpName;
                         ValheimUiBuilder.CreateButton(row.transform, "Add +",
                             () =>
                             {
                                 // Adding sends the updated offer and returns straight to the trade
                                 // view.
-                                PrefabHammerPlugin.m_myTradeOffer.Add(capturedBpName);
+                                PrefabHammerPlugin.m_myTradeOffer.Add(bpName);
                                 PrefabHammerPlugin.SendTradeOfferUpdate();
                                 PrefabHammerPlugin.m_showAddBlueprintSelector = false;
                                 Refresh();
