@@ -18,7 +18,7 @@ namespace PrefabHammer
 
     public class PrefabHammerPlugin : BaseUnityPlugin
     {
-        public static bool m_showSaveGui { get => PrefabHammerManagerUi.IsOpen; set { if (value) PrefabHammerManagerUi.Show(m_activeTab); else PrefabHammerManagerUi.Hide(); } }
+        public static bool m_showManagerGui { get => PrefabHammerManagerUi.IsOpen; set { if (value) PrefabHammerManagerUi.Show(m_activeTab); else PrefabHammerManagerUi.Hide(); } }
 
         public static ConfigEntry<bool> configEnabled;
         public static ConfigEntry<KeyboardShortcut> configSaveHotkey;
@@ -291,7 +291,7 @@ configRequireHammerForHoverStatus = Config.Bind("General", "RequireHammerForHove
             }
 
             ResetTradeState();
-            m_showSaveGui = false;
+            m_showManagerGui = false;
             PrefabHammerTradeUi.Hide();
 
             if (!string.IsNullOrEmpty(reason) && Player.m_localPlayer != null)
@@ -354,9 +354,9 @@ configRequireHammerForHoverStatus = Config.Bind("General", "RequireHammerForHove
 
             if (!configEnabled.Value)
             {
-                if (m_showSaveGui)
+                if (m_showManagerGui)
                 {
-                    m_showSaveGui = false;
+                    m_showManagerGui = false;
                 }
                 if (m_selectedPieces != null && m_selectedPieces.Count > 0)
                 {
@@ -369,7 +369,7 @@ configRequireHammerForHoverStatus = Config.Bind("General", "RequireHammerForHove
             }
             else
             {
-                if (m_showSaveGui)
+                if (m_showManagerGui)
                 {
                     Cursor.lockState = CursorLockMode.None;
                     Cursor.visible = true;
@@ -387,7 +387,7 @@ configRequireHammerForHoverStatus = Config.Bind("General", "RequireHammerForHove
                         m_selectedPieces.RemoveWhere(p => p == null);
                     }
 
-                    if (!m_showSaveGui)
+                    if (!m_showManagerGui)
                     {
                         ItemDrop.ItemData rightItem = GetRightItem(Player.m_localPlayer);
                         bool isHammerEquipped = false;
@@ -479,7 +479,7 @@ configRequireHammerForHoverStatus = Config.Bind("General", "RequireHammerForHove
 
                         if (UnityEngine.Input.GetKeyDown(configSelectHotkey.Value.MainKey))
                         {
-                            if (m_showSaveGui) return;
+                            if (m_showManagerGui) return;
 
                             bool isModifiedKey = (UnityEngine.Input.GetKey(KeyCode.LeftShift) || UnityEngine.Input.GetKey(KeyCode.RightShift) ||
                                               UnityEngine.Input.GetKey(KeyCode.LeftControl) || UnityEngine.Input.GetKey(KeyCode.RightControl)) && !IsShortcutDown(configSelectHotkey.Value);
@@ -497,7 +497,7 @@ configRequireHammerForHoverStatus = Config.Bind("General", "RequireHammerForHove
 
                         if (IsShortcutDown(configSelectHotkey.Value))
                         {
-                            if (m_showSaveGui) return;
+                            if (m_showManagerGui) return;
 
                             Piece hovered = GetHoveringPiece(Player.m_localPlayer);
                             if (hovered != null)
@@ -2062,7 +2062,7 @@ configRequireHammerForHoverStatus = Config.Bind("General", "RequireHammerForHove
 
         private static void SaveAndClose()
         {
-            m_showSaveGui = false;
+            m_showManagerGui = false;
             SaveCurrentCombo();
         }
 
@@ -2416,7 +2416,7 @@ configRequireHammerForHoverStatus = Config.Bind("General", "RequireHammerForHove
             string reason = pkg != null ? pkg.ReadString() : "Trade cancelled by partner.";
 
             ResetTradeState();
-            m_showSaveGui = false;
+            m_showManagerGui = false;
             PrefabHammerTradeUi.Hide();
 
             if (Player.m_localPlayer != null)
@@ -2557,7 +2557,7 @@ configRequireHammerForHoverStatus = Config.Bind("General", "RequireHammerForHove
             ResetTradeState();
             m_payloadSent = false;
             m_payloadReceived = false;
-            m_showSaveGui = false;
+            m_showManagerGui = false;
             PrefabHammerTradeUi.Hide();
 
             RegisterCustomPieces();
@@ -2631,7 +2631,7 @@ configRequireHammerForHoverStatus = Config.Bind("General", "RequireHammerForHove
 
         private void DrawTradeTab(float x, float y, float width, float height)
         {
-            m_showSaveGui = false;
+            m_showManagerGui = false;
             PrefabHammerTradeUi.Show();
         }
     }
